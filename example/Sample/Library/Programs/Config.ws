@@ -1,0 +1,5 @@
+[Workspace]
+Home=..\
+Description=Shared Library
+AppSrcPath=.\AppSrc
+BitmapPath=.\Bitmaps
