@@ -28,6 +28,7 @@ namespace DataFlex {
 
     [Serializable]
     public class DataFlexSystemInfo {
+        public string Version { get; set; }     // The version looked up, the key of the cache
         public bool Installed { get; set; }
         public string RootRegKey { get; set; }
         public string CurrentVersion { get; set; }
@@ -53,6 +54,7 @@ namespace DataFlex {
         /// version does not parse, the root key is missing, or any read fails.
         /// </summary>
         public DataFlexSystemInfo(string version) {
+            Version = version;
             Installed = false;
             WebAppServer = new DataFlexSystemInfoWebAppServer();
 

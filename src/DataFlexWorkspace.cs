@@ -89,10 +89,7 @@ namespace DataFlex {
 
             try {
 
-                // Matches on CurrentVersion read from the registry, not on the requested string,
-                // so an entry whose CurrentVersion differs from versionWanted never matches and a
-                // new one is added on each call.
-                var lookupSystems = from e in systems where e.CurrentVersion == versionWanted select e;
+                var lookupSystems = from e in systems where e.Version == versionWanted select e;
                 if (lookupSystems.Count() > 0) {
 
                     DataFlexSystemInfo si = lookupSystems.FirstOrDefault();
