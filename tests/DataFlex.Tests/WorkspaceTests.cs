@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DataFlex;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Xunit;
