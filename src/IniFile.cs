@@ -7,21 +7,18 @@ namespace DataFlex {
     /// <summary>
     /// Reads and writes a Windows profile file (the .sws workspace file and the .ws config file) in
     /// plain managed code. Section and key names match without regard to case; a missing file,
-    /// section or key reads as "".
+    /// section or key reads as "". The file is read once, when the object is made.
     /// </summary>
     public class IniFile {
         string path;
+        List<string> lines = new List<string>();
 
         public IniFile(string iniPath) {
             path = iniPath;
+            if (File.Exists(path)) lines.AddRange(File.ReadAllLines(path));
         }
 
-        List<string> ReadLines() {
-            if (!File.Exists(path)) return new List<string>();
-            return new List<string>(File.ReadAllLines(path));
-        }
-
-        void WriteLines(List<string> lines) {
+        void Save() {
             File.WriteAllText(path, String.Join("\r\n", lines) + "\r\n");
         }
 
@@ -33,7 +30,7 @@ namespace DataFlex {
         /// Returns the line numbers of the section's keys in file order; end is the line after the
         /// section's last non-blank line, or -1 when the section is missing.
         /// </summary>
-        static List<int> KeyLines(List<string> lines, string section, out int end) {
+        List<int> KeyLines(string section, out int end) {
             List<int> keys = new List<int>();
             bool inSection = false;
             end = -1;
@@ -53,17 +50,16 @@ namespace DataFlex {
             return keys;
         }
 
-        static int FindKey(List<string> lines, string key, string section, out int end) {
-            foreach (int i in KeyLines(lines, section, out end)) {
+        int FindKey(string key, string section, out int end) {
+            foreach (int i in KeyLines(section, out end)) {
                 if (KeyOf(lines[i]).Equals(key, StringComparison.OrdinalIgnoreCase)) return i;
             }
             return -1;
         }
 
         public string Read(string key, string section) {
-            List<string> lines = ReadLines();
             int end;
-            int i = FindKey(lines, key, section, out end);
+            int i = FindKey(key, section, out end);
             if (i < 0) return "";
             return lines[i].Substring(lines[i].IndexOf('=') + 1).Trim();
         }
@@ -73,9 +69,8 @@ namespace DataFlex {
         /// at the end of the file; every other line stays as it was.
         /// </summary>
         public void Write(string key, string value, string section) {
-            List<string> lines = ReadLines();
             int end;
-            int i = FindKey(lines, key, section, out end);
+            int i = FindKey(key, section, out end);
             string line = key + "=" + value;
 
             if (i >= 0) {
@@ -89,23 +84,21 @@ namespace DataFlex {
                 lines.Add(line);
             }
 
-            WriteLines(lines);
+            Save();
         }
 
         public void DeleteKey(string key, string section) {
-            List<string> lines = ReadLines();
             int end;
-            int i = FindKey(lines, key, section, out end);
+            int i = FindKey(key, section, out end);
             if (i >= 0) {
                 lines.RemoveAt(i);
-                WriteLines(lines);
+                Save();
             }
         }
 
         public List<string> GetKeys(string section) {
-            List<string> lines = ReadLines();
             int end;
-            return KeyLines(lines, section, out end).ConvertAll(i => KeyOf(lines[i]));
+            return KeyLines(section, out end).ConvertAll(i => KeyOf(lines[i]));
         }
 
     }
