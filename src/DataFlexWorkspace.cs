@@ -186,7 +186,7 @@ namespace DataFlex {
         }
 
         /// <summary>
-        /// Gathers AppSrc paths of every opened library depth-first, with each library's own path
+        /// Gathers AppSrc paths of every opened library depth-first, with each library's own folders
         /// before those of its nested libraries, joined by ';'.
         /// </summary>
         public string AllLibraryAppSrcPaths() {
@@ -196,8 +196,10 @@ namespace DataFlex {
                 if (lib.dfWorkspace != null) {
                     if (lib.dfWorkspace.Opened) {
                         if (!String.IsNullOrEmpty(lib.dfWorkspace.AppSrcPath)) {
-                            if (!String.IsNullOrEmpty(cmp)) cmp += ";";
-                            cmp += lib.dfWorkspace.FullyQualifiedWsPath(lib.dfWorkspace.AppSrcPath);
+                            foreach (string asp in lib.dfWorkspace.AppSrcPath.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
+                                if (!String.IsNullOrEmpty(cmp)) cmp += ";";
+                                cmp += lib.dfWorkspace.FullyQualifiedWsPath(asp);
+                            }
                         }
 
                         string add = lib.dfWorkspace.AllLibraryAppSrcPaths();

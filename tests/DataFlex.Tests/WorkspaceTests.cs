@@ -150,7 +150,7 @@ namespace DataFlex.Tests {
             File.WriteAllText(Sws, File.ReadAllText(Sws).Replace("Version=19.1", "Version=24.0"));
             DataFlexWorkspace ws = OpenSample();
 
-            string[] expected = { "AppSrc", "AppSrc/Reports", "Library/AppSrc", "DDSrc", "Data", "Bitmaps", "Library/Bitmaps" };
+            string[] expected = { "AppSrc", "AppSrc/Reports", "Library/AppSrc", "Library/AppSrc/Shared", "DDSrc", "Data", "Bitmaps", "Library/Bitmaps" };
             Assert.Equal(string.Join(";", expected.Select(p => Path.Combine(dir, p))) + ";/df/Pkg", ws.CompilerMakePath);
         }
 

@@ -1,5 +1,5 @@
 [Workspace]
 Home=..\
 Description=Shared Library
-AppSrcPath=.\AppSrc
+AppSrcPath=.\AppSrc;.\AppSrc\Shared
 BitmapPath=.\Bitmaps
