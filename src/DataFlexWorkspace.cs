@@ -127,6 +127,8 @@ namespace DataFlex {
         public DataFlexFilelist fileList { get; set; }
         public WorkspacePackagesConfig PackagesConfig;
         public WorkspaceAllaRoConfig AllaRoConfig;
+        Exception packagesConfigError;      // Why packages.json could not be read; it is then not written over
+        Exception allaRoConfigError;        // The same for szWorkspace.json
 
 
         public bool Opened { get; set; }
@@ -311,6 +313,9 @@ namespace DataFlex {
         }
 
         public void WritePackagesConfig() {
+            if (packagesConfigError != null)
+                throw new Exception("Error reading packages.json", packagesConfigError);
+
             try {
 
                 string doc = wsPath;
@@ -445,17 +450,18 @@ namespace DataFlex {
             packagesConfig = new Uri(packagesConfig).LocalPath;
             packagesConfig = Path.Combine(packagesConfig, "packages.json");
 
+            packagesConfigError = null;
             if (File.Exists(packagesConfig)) {
                 try {
                     using (StreamReader file = File.OpenText(packagesConfig)) {
                         JsonSerializer serializer = new JsonSerializer();
-                        // An unreadable packages.json is ignored and the empty default config
-                        // stays in place.
+                        // An unreadable packages.json leaves the empty default config in place,
+                        // and WritePackagesConfig then refuses to write over the file.
                         this.PackagesConfig = (WorkspacePackagesConfig)serializer.Deserialize(file, typeof(WorkspacePackagesConfig));
                     }
                 }
                 catch (Exception e) {
-
+                    packagesConfigError = e;
                 }
             }
 
@@ -463,16 +469,17 @@ namespace DataFlex {
             allaroCfg = new Uri(allaroCfg).LocalPath;
             allaroCfg = Path.Combine(allaroCfg, "szWorkspace.json");
 
+            allaRoConfigError = null;
             if (File.Exists(allaroCfg)) {
                 try {
                     using (StreamReader file = File.OpenText(allaroCfg)) {
                         JsonSerializer serializer = new JsonSerializer();
-                        // An unreadable szWorkspace.json is ignored the same way.
+                        // An unreadable szWorkspace.json is handled the same way, by SaveAllaRoConfig.
                         this.AllaRoConfig = (WorkspaceAllaRoConfig)serializer.Deserialize(file, typeof(WorkspaceAllaRoConfig));
                     }
                 }
                 catch (Exception e) {
-
+                    allaRoConfigError = e;
                 }
             }
 
@@ -496,6 +503,9 @@ namespace DataFlex {
         }
         
         public void SaveAllaRoConfig() {
+            if (allaRoConfigError != null)
+                throw new Exception("Error reading szWorkspace.json", allaRoConfigError);
+
             string doc = wsPath;
             doc = new Uri(doc).LocalPath;
             doc = Path.Combine(doc, "szWorkspace.json");

@@ -187,8 +187,12 @@ namespace DataFlex.Tests {
             ws.RemovePackage(id, true);
             Assert.Equal("Grid Controls", Assert.Single(OpenSample().PackagesConfig.Packages).Name);
 
+            // An unreadable packages.json is opened as empty, and is not written over.
             File.WriteAllText(Path.Combine(dir, "packages.json"), "{ not json");
-            Assert.Empty(OpenSample().PackagesConfig.Packages);
+            ws = OpenSample();
+            Assert.Empty(ws.PackagesConfig.Packages);
+            Assert.Throws<Exception>(() => ws.AddPackage(new WorkspacePackage(), true));
+            Assert.Equal("{ not json", File.ReadAllText(Path.Combine(dir, "packages.json")));
         }
 
         [Fact]
@@ -202,6 +206,10 @@ namespace DataFlex.Tests {
             WorkspaceProjectGroup read = Assert.Single(OpenSample().AllaRoConfig.ProjectGroups);
             Assert.Equal("Orders", read.Name);
             Assert.Equal("Order.src", Assert.Single(read.Projects).projectFile);
+
+            File.WriteAllText(Path.Combine(dir, "szWorkspace.json"), "{ not json");
+            Assert.Throws<Exception>(() => OpenSample().SaveAllaRoConfig());
+            Assert.Equal("{ not json", File.ReadAllText(Path.Combine(dir, "szWorkspace.json")));
         }
 
         [Fact]
