@@ -81,6 +81,7 @@ namespace DataFlex {
                     CurrentVersionDescription = (string)key.GetValue("CurrentVersionDescription");
                     InstalledLanguage = (string)key.GetValue("Installed Language");
 
+                    key.Close();
                     // The Defaults, DFComp and Workspaces subkeys are read without null checks; if
                     // one is missing the resulting exception is caught below and Installed ends up
                     // false.
@@ -90,12 +91,15 @@ namespace DataFlex {
                     DFPath = (string)key.GetValue("DFPath");
                     VDFRootDir = (string)key.GetValue("VDFRootDir");
 
+                    key.Close();
                     key = Registry.LocalMachine.OpenSubKey(RootRegKey + @"\DFComp");
                     MakePath = (string)key.GetValue("MakePath");
 
+                    key.Close();
                     key = Registry.LocalMachine.OpenSubKey(RootRegKey + @"\Workspaces");
                     SystemDFPath = (string)key.GetValue("SystemDFPath");
                     SystemMakePath = (string)key.GetValue("SystemMakePath");
+                    key.Close();
 
                     // Read IIS Virtual Folders (web applications)
                     string keyWebApplications = RootRegKey + @"\" + @"WebApp Server\Web Applications";
@@ -114,11 +118,13 @@ namespace DataFlex {
                             // ProgramPath left null.
                             if (keyWebApp != null) {
                                 newApp.ProgramPath = (string)keyWebApp.GetValue("ProgramPath");
+                                keyWebApp.Close();
 
                             }
 
                             WebAppServer.WebApplications.Add(newApp);
                         }
+                        keyaWebApplications.Close();
                     }
 
 
