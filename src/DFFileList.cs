@@ -35,12 +35,10 @@ namespace DataFlex {
             // selects the full-width branch.
             int nullCharIndex = Array.FindIndex(bytes, start, b => b == 0) - start;
             if (nullCharIndex >= 0 && nullCharIndex < count) {
-                string s = System.Text.Encoding.UTF8.GetString(bytes, start, nullCharIndex);
-                return s;
+                return System.Text.Encoding.UTF8.GetString(bytes, start, nullCharIndex);
             }
             else {
-                string s = System.Text.Encoding.UTF8.GetString(bytes, start, count);
-                return s;
+                return System.Text.Encoding.UTF8.GetString(bytes, start, count);
             }
         }
 

@@ -84,12 +84,10 @@ namespace DataFlex {
         /// from the registry and added even when not installed, so a failed lookup is not retried.
         /// </summary>
         public static DataFlexSystemInfo GetDFSystemInfo(string versionWanted) {
-            
-            List<DataFlexSystemInfo> systems = DataFlexSystems;
 
             try {
 
-                var lookupSystems = from e in systems where e.Version == versionWanted select e;
+                var lookupSystems = from e in DataFlexSystems where e.Version == versionWanted select e;
                 if (lookupSystems.Count() > 0) {
 
                     DataFlexSystemInfo si = lookupSystems.FirstOrDefault();
@@ -160,7 +158,6 @@ namespace DataFlex {
         /// </summary>
         public string FirstAppSrcPath {
             get {
-                string p = AppSrcPath;
                 string[] li = AppSrcPath.Split(';');
                 return li[0];
             }
@@ -268,13 +265,10 @@ namespace DataFlex {
 
 
         void Cl_OnCompileMessage(string text) {
-            string x = text;
         }
         void Cl_OnCriticalError(string text) {
-            string x = text;
         }
         void Cl_OnBeginCompile() {
-            string hello = "123";
         }
         
         void Init() {
@@ -409,7 +403,7 @@ namespace DataFlex {
             // Read IDE and Make paths
             try {
                 // Only fills the shared system cache; a failure here does not stop opening.
-                DataFlexSystemInfo sysInfo = GetDFSystemInfo(dfVersion);
+                GetDFSystemInfo(dfVersion);
             }
             catch (Exception e) {
 
