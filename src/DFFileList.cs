@@ -60,16 +60,16 @@ namespace DataFlex {
                     data = new byte[fsLenInt];
                     fs.Read(data, 0, fsLenInt);
                 }
-                string a = GetString(data, 0, 12);
+                string header = GetString(data, 0, 12);
                 // The first 12 bytes must read exactly "filelist.cfg" or the file is rejected.
-                if (!a.Equals("filelist.cfg")) return false;
+                if (!header.Equals("filelist.cfg")) return false;
 
                 // The first 128 bytes are a header and each slot is 128 bytes; a trailing partial
                 // slot is dropped by integer division. Example: a 1,408-byte file holds
                 // (1408-128)/128 = 10 slots.
-                int numEnties = (data.Length - 128)/128;
+                int numEntries = (data.Length - 128)/128;
 
-                for (int i = 0; i < numEnties; i++) {
+                for (int i = 0; i < numEntries; i++) {
                     // Slot layout: 41-byte file name, then a 33-byte description at offset 41,
                     // then a 32-byte table name at offset 74.
                     string fileName = GetString(data, 128 + i * 128, 41);

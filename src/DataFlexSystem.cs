@@ -102,18 +102,18 @@ namespace DataFlex {
                     key.Close();
 
                     // Read IIS Virtual Folders (web applications)
-                    string keyWebApplications = RootRegKey + @"\" + @"WebApp Server\Web Applications";
-                    RegistryKey keyaWebApplications = Registry.LocalMachine.OpenSubKey(keyWebApplications);
-                    if (keyaWebApplications != null) {
+                    string webApplicationsRegKey = RootRegKey + @"\" + @"WebApp Server\Web Applications";
+                    RegistryKey keyWebApplications = Registry.LocalMachine.OpenSubKey(webApplicationsRegKey);
+                    if (keyWebApplications != null) {
                         // Each subkey name under Web Applications is taken as a web application's
                         // name.
-                        string[] vfolders = keyaWebApplications.GetSubKeyNames();
+                        string[] vfolders = keyWebApplications.GetSubKeyNames();
                         foreach (string vfolder in vfolders) {
                             DataFlexSystemInfoWebApplication newApp = new DataFlexSystemInfoWebApplication();
                             newApp.Name = vfolder;
 
                             // We have the virtual folder name, so we read the web app information
-                            RegistryKey keyWebApp = Registry.LocalMachine.OpenSubKey(keyWebApplications + "\\" + vfolder);
+                            RegistryKey keyWebApp = Registry.LocalMachine.OpenSubKey(webApplicationsRegKey + "\\" + vfolder);
                             // An application whose subkey cannot be opened is still added, with
                             // ProgramPath left null.
                             if (keyWebApp != null) {
@@ -124,7 +124,7 @@ namespace DataFlex {
 
                             WebAppServer.WebApplications.Add(newApp);
                         }
-                        keyaWebApplications.Close();
+                        keyWebApplications.Close();
                     }
 
 
